@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -259,7 +260,7 @@ public static class FeatureTests
             "Bitrate is capped");
 
         var here = new StudioSettings { DesktopAudio = false, Microphone = false };
-        using (var quiet = new AudioMixer(here, silent: true))
+        using (var quiet = new AudioMixer(here, synthetic: true))
         {
             // 960 samples per read is enough for each peak check.
             quiet.Read(960);
