@@ -166,6 +166,8 @@ internal static class ReliabilityTests
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
         var updates = 0;
         timer.Tick += (_, _) => label.Text = "Capture soak / " + ++updates;
+        // The fixture is one of the studio's own windows, which capture leaves out unless asked.
+        Desktop.IncludeOwnWindows = true;
         fixture.Show();
         cover.Show();
         timer.Start();

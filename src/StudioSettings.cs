@@ -17,8 +17,9 @@ public sealed class StudioSettings
     // An empty id is the Windows default endpoint.
     public string OutputDevice { get; set; } = "";
     public string MicDevice { get; set; } = "";
-    // Always a full path, because Store.Load sets aside a file with a relative one.
-    public string OutputFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "LumaCast");
+    // Always a full path, because Store.Load sets aside a file with a relative one; DoNotVerify
+    // gives the path even before the Videos folder exists.
+    public string OutputFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "LumaCast");
     public int ClipSeconds { get; set; } = 30;
     public string EncoderMode { get; set; } = "Auto";
     public string Quality { get; set; } = "Auto";

@@ -1,0 +1,44 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+
+namespace LumaCast;
+
+public static class UpdateTests
+{
+    public static void Run(string folder, Action<bool, string> check)
+    {
+        var source = AppContext.BaseDirectory;
+        var a = Path.Combine(folder, "update-a");
+        var b = Path.Combine(folder, "update-b");
+        // The list is taken before copying, so copies inside the app folder are not copied again.
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            foreach (var copy in new[] { a, b })
+            {
+                var target = Path.Combine(copy, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Copy(file, target);
+            }
+        // The .old file shows that the apply replaced files that were already there.
+        check(Start(Path.Combine(a, "LumaCast.exe"), "--apply-update-test", b) == 0 && File.Exists(Path.Combine(b, "LumaCast.exe.old")),
+            "Update applies into another folder");
+        var probe = Path.Combine(folder, "update-probe.json");
+        Start(Path.Combine(b, "LumaCast.exe"), "--update-probe", probe);
+        using var report = JsonDocument.Parse(File.ReadAllBytes(probe));
+        static string Full(string path) => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        check(report.RootElement.GetProperty("version").GetString() == Updates.VersionText
+            && string.Equals(Full(report.RootElement.GetProperty("location").GetString()!), Full(b), StringComparison.OrdinalIgnoreCase),
+            "Updated copy starts and reports its version and location");
+        // The report may sit beside the app, and the next run would copy these copies as well.
+        Directory.Delete(a, true);
+        Directory.Delete(b, true);
+    }
+
+    private static int Start(string exe, params string[] arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false })!;
+        // Longer than Apply's own wait for the editor, so Apply's timeout is what reports a stuck wait.
+        if (!process.WaitForExit(TimeSpan.FromMinutes(3))) { process.Kill(); throw new TimeoutException(exe + " did not finish."); }
+        return process.ExitCode;
+    }
+}
