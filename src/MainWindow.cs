@@ -216,7 +216,8 @@ public sealed class MainWindow : Window
         using (var frame = broadcast is { } engine ? engine.ReadPreview() : compositor.Render(Active, 640, 360))
             if (frame is not null)
                 preview.Source = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null, Compositor.Pixels(frame), frame.Width * 4);
-        var now = broadcast is null ? compositor.Warning : broadcast.CaptureWarning;
+        // A lost audio device is told the same way as a lost capture target.
+        var now = broadcast is null ? compositor.Warning : broadcast.CaptureWarning ?? (broadcast.Mixer?.Warning is { Length: > 0 } audio ? audio : null);
         if (now != warning) statusText.Text = (warning = now) ?? status;
         desktopLevel.Value = broadcast?.Mixer?.DesktopPeak ?? 0;
         micLevel.Value = broadcast?.Mixer?.MicPeak ?? 0;
