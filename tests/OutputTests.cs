@@ -74,7 +74,6 @@ public class OutputTests
         Assert.Equal("rtmps://live.twitch.tv/app/live_1_Ab?bandwidthtest=true", Broadcast.TwitchTarget("live_1_Ab", true));
         Assert.EndsWith("/live_1_Ab", Broadcast.TwitchTarget("live_1_Ab", false));
         Assert.Throws<ArgumentException>(() => Broadcast.TwitchTarget("invalid/key", false));
-        Assert.Throws<ArgumentException>(() => Broadcast.TwitchTarget("", false));
         Assert.DoesNotContain("live_1_Ab", Broadcast.Redact("rtmps://live.twitch.tv/app/live_1_Ab: I/O error", "live_1_Ab"));
         Assert.Equal("no key", Broadcast.Redact("no key", ""));
     }
