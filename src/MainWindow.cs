@@ -340,60 +340,53 @@ public sealed class MainWindow : Window
 
     // Output buttons and shortcuts wait for the encoder probe, then change what is on and apply it
     // without another wait, so two presses cannot interleave.
-    async void ToggleLive()
+    async void Toggle(Action change)
     {
         try
         {
             var profile = await probe;
-            if (liveKey is null)
-            {
-                var key = Store.LoadKey();
-                if (key.Length == 0) { Toast.Show("Add your Twitch stream key in Settings to go live.", NoticeKind.Info); return; }
-                // SetLive refuses a malformed key by throwing, so live is marked on only after it.
-                broadcast?.SetLive(key, bandwidthTest);
-                liveKey = key;
-                if (settings.BufferWhileLive && buffer is null) { buffer = new ReplayBuffer(settings.ClipSeconds); broadcast?.SetReplay(buffer); }
-            }
-            else { liveKey = null; broadcast?.SetLive(null, false); }
+            change();
             Apply(profile);
         }
         catch (Exception error) { Failed(error); }
     }
 
-    async void ToggleRecording()
+    void ToggleLive() => Toggle(() =>
     {
-        try
+        if (liveKey is null)
         {
-            var profile = await probe;
-            if (recordingPath is null)
-            {
-                Directory.CreateDirectory(settings.OutputFolder);
-                recordingPath = Path.Combine(settings.OutputFolder, "Recording-" + DateTime.Now.ToString("yyyy-MM-dd-HHmmss") + ".mkv");
-            }
-            else recordingPath = null;
-            broadcast?.SetRecording(recordingPath);
-            Apply(profile);
+            var key = Store.LoadKey();
+            if (key.Length == 0) { Toast.Show("Add your Twitch stream key in Settings to go live.", NoticeKind.Info); return; }
+            // SetLive refuses a malformed key by throwing, so live is marked on only after it.
+            broadcast?.SetLive(key, bandwidthTest);
+            liveKey = key;
+            if (settings.BufferWhileLive && buffer is null) { buffer = new ReplayBuffer(settings.ClipSeconds); broadcast?.SetReplay(buffer); }
         }
-        catch (Exception error) { Failed(error); }
-    }
+        else { liveKey = null; broadcast?.SetLive(null, false); }
+    });
 
-    async void ToggleBuffer()
+    void ToggleRecording() => Toggle(() =>
     {
-        try
+        if (recordingPath is null)
         {
-            var profile = await probe;
-            if (buffer is null) { buffer = new ReplayBuffer(settings.ClipSeconds); broadcast?.SetReplay(buffer); }
-            else
-            {
-                var old = buffer;
-                buffer = null;
-                broadcast?.SetReplay(null);
-                old.Dispose();
-            }
-            Apply(profile);
+            Directory.CreateDirectory(settings.OutputFolder);
+            recordingPath = Path.Combine(settings.OutputFolder, "Recording-" + DateTime.Now.ToString("yyyy-MM-dd-HHmmss") + ".mkv");
         }
-        catch (Exception error) { Failed(error); }
-    }
+        else recordingPath = null;
+        broadcast?.SetRecording(recordingPath);
+    });
+
+    void ToggleBuffer() => Toggle(() =>
+    {
+        if (buffer is null) { buffer = new ReplayBuffer(settings.ClipSeconds); broadcast?.SetReplay(buffer); }
+        else
+        {
+            var old = buffer;
+            buffer = null;
+            broadcast?.SetReplay(null);
+            old.Dispose();
+        }
+    });
 
     async void SaveClip()
     {
