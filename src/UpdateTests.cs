@@ -8,17 +8,12 @@ public static class UpdateTests
 {
     public static void Run(string folder, Action<bool, string> check)
     {
-        var source = AppContext.BaseDirectory;
         var a = Path.Combine(folder, "update-a");
         var b = Path.Combine(folder, "update-b");
-        // The list is taken before copying, so copies inside the app folder are not copied again.
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            foreach (var copy in new[] { a, b })
-            {
-                var target = Path.Combine(copy, Path.GetRelativePath(source, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Copy(file, target);
-            }
+        // The second copy is made from the first, so a run folder inside the app folder is never
+        // copied into its own copies.
+        Updates.CopyFiles(AppContext.BaseDirectory, a);
+        Updates.CopyFiles(a, b);
         // The .old file shows that the apply replaced files that were already there.
         check(Start(Path.Combine(a, "LumaCast.exe"), "--apply-update-test", b) == 0 && File.Exists(Path.Combine(b, "LumaCast.exe.old")),
             "Update applies into another folder");

@@ -123,7 +123,13 @@ public static class Updates
                 if (DateTime.UtcNow > deadline) throw new TimeoutException("LumaCast did not close, so the update was not applied.");
             }
         }
-        var source = AppContext.BaseDirectory;
+        CopyFiles(AppContext.BaseDirectory, folder);
+        if (!test) Process.Start(new ProcessStartInfo(Path.Combine(folder, "LumaCast.exe")) { UseShellExecute = false })?.Dispose();
+    });
+
+    /// <summary>Copies every file under source into folder, the same relative path each.</summary>
+    internal static void CopyFiles(string source, string folder)
+    {
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(folder, Path.GetRelativePath(source, file));
@@ -133,8 +139,7 @@ public static class Updates
             if (File.Exists(target)) File.Move(target, target + ".old", true);
             File.Copy(file, target);
         }
-        if (!test) Process.Start(new ProcessStartInfo(Path.Combine(folder, "LumaCast.exe")) { UseShellExecute = false })?.Dispose();
-    });
+    }
 
     public static void CleanupOld()
     {
