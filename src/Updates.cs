@@ -31,9 +31,9 @@ public static class Updates
     {
         using var document = JsonDocument.Parse(json);
         if (!document.RootElement.TryGetProperty("lumacast", out var entry)) return null;
-        // A missing text reads as empty, which Validate refuses.
-        return new(entry.GetProperty("filename").GetString() ?? "", entry.GetProperty("version").GetString() ?? "",
-            entry.GetProperty("bytes").GetInt64(), entry.GetProperty("sha256").GetString() ?? "");
+        // A missing text reads as empty and a missing size as 0, which Validate refuses.
+        string Text(string name) => entry.TryGetProperty(name, out var value) ? value.GetString() ?? "" : "";
+        return new(Text("filename"), Text("version"), entry.TryGetProperty("bytes", out var bytes) ? bytes.GetInt64() : 0, Text("sha256"));
     }
 
     public static void Validate(Release release)
@@ -109,11 +109,11 @@ public static class Updates
     public static Task Apply(string folder, bool test) => Task.Run(() =>
     {
         // A mutex belongs to the thread that takes it, so the wait and the release stay on this
-        // one pool thread.
+        // one pool thread. The test installs into a scratch folder, with no editor to wait for.
         using (var editor = new Mutex(false, "LumaCast-" + Environment.UserName))
         {
             var deadline = DateTime.UtcNow.AddMinutes(2);
-            while (true)
+            while (!test)
             {
                 bool taken;
                 try { taken = editor.WaitOne(TimeSpan.FromSeconds(1)); }

@@ -77,6 +77,10 @@ public sealed class UpdateCheckTests : IDisposable
         Publish(Manifest("9.9.9"), key);
         files["manifest.json"] = Manifest("9.9.10");
         await Assert.ThrowsAsync<InvalidDataException>(() => Updates.CheckAsync(CancellationToken.None));
+        // A signed entry that lacks a member is refused as not valid, not with a lookup error.
+        Publish(Encoding.UTF8.GetBytes("{\"lumacast\":{\"filename\":\"lumacast-9.9.9.zip\",\"version\":\"9.9.9\",\"bytes\":1}}"), key);
+        var missing = await Assert.ThrowsAsync<InvalidDataException>(() => Updates.CheckAsync(CancellationToken.None));
+        Assert.Equal("The update list entry is not valid.", missing.Message);
         Publish(Manifest("9.9.9"), key);
         var release = await Updates.CheckAsync(CancellationToken.None);
         // Same length, one bit changed: only the SHA-256 can tell.
