@@ -34,7 +34,7 @@ public sealed class MainWindow : Window
     readonly Image preview = new() { Stretch = Stretch.Uniform };
     readonly ProgressBar desktopLevel, micLevel;
     bool bandwidthTest;
-    readonly Task<OutputProfile> probe;
+    Task<OutputProfile> probe;
     // The outputs that are on: the key while live, the file while recording, the buffer while
     // clips are kept. Each output starts the one Broadcast or changes the one that runs.
     string? liveKey, recordingPath;
@@ -201,7 +201,8 @@ public sealed class MainWindow : Window
         var rig = await Task.Run(Rig.Detect);
         healthText.Text = rig.Gpu + " / " + rig.Threads + " CPU threads";
         var profile = await Task.Run(() => Encoders.Probe(rig, settings.EncoderMode, closing.Token, settings.Quality, settings.BitrateKbps));
-        Status("Ready / " + profile.Label);
+        // A probe again after Settings leaves a running output's status alone.
+        if (broadcast is null) Status("Ready / " + profile.Label);
         return profile;
     }
 
@@ -474,6 +475,8 @@ public sealed class MainWindow : Window
         var window = new SettingsWindow(settings, bandwidthTest) { Owner = this };
         if (window.ShowDialog() != true) return;
         Store.Save(settings);
+        // Resolution, bitrate and encoder come from the probe, so the next output uses the new ones.
+        probe = ProbeEncoder();
         bandwidthTest = window.BandwidthTest;
         Compositor.CaptureCursor = settings.CaptureCursor;
         if (!exitWhenShown) RegisterShortcuts();
