@@ -18,7 +18,8 @@ public static class ObsImport
         {
             if (JsonNode.Parse(File.ReadAllText(path)) is not JsonObject root || root["sources"] is not JsonArray list)
                 throw new InvalidDataException("This file is not an OBS scene collection: it has no sources.");
-            var sources = list.Select(source => source!.AsObject()).ToList();
+            // OBS saves groups in a list of their own beside the sources.
+            var sources = list.Concat(root["groups"] as JsonArray ?? []).Select(source => source!.AsObject()).ToList();
             var byUuid = new Dictionary<string, JsonObject>();
             var byName = new Dictionary<string, JsonObject>();
             foreach (var source in sources)
@@ -40,6 +41,9 @@ public static class ObsImport
             {
                 foreach (var item in (scene["settings"]?["items"] as JsonArray ?? []).Select(item => item!.AsObject()))
                 {
+                    // OBS also copies a group's items into the scene that holds it, for older versions,
+                    // and skips those copies when it loads; the group brings its items itself.
+                    if (item["group_item_backup"]?.GetValue<bool>() == true) continue;
                     var name = Text(item, "name") ?? "";
                     var where = $"{sceneName} / {name}";
                     // Items keep the source's UUID even after the item is renamed; old exports only
@@ -74,8 +78,10 @@ public static class ObsImport
                     }
 
                     var settings = source["settings"] as JsonObject ?? [];
-                    // OBS keeps colours as 0xAABBGGRR; text from the FreeType source uses color1.
-                    var color = (uint?)(settings["color"] ?? settings["color1"])?.GetValue<long>() ?? 0xFFFFFFFF;
+                    // OBS keeps colours as 0xAABBGGRR; text from the FreeType source uses color1. A
+                    // default colour is left out: white, or light grey for colour sources from v3 on.
+                    var fallback = kind == "Color" && (Text(source, "versioned_id") ?? id) is not ("color_source" or "color_source_v2") ? 0xFFD1D1D1 : 0xFFFFFFFF;
+                    var color = (uint?)(settings["color"] ?? settings["color1"])?.GetValue<long>() ?? fallback;
                     var layer = new Layer
                     {
                         Kind = kind,
@@ -104,10 +110,16 @@ public static class ObsImport
                     {
                         layer.Text = Text(settings, "text") ?? "";
                         fontSize = Number(settings["font"], "size", 256);
+                        // The GDI+ text source keeps its opacity from 0 to 100.
+                        layer.Opacity = (float)(Number(settings, "opacity", 100) / 100);
                         // OBS measures the text when it draws it and saves no size, so the box is
-                        // estimated from the font size.
-                        var lines = layer.Text.Split('\n');
-                        (width, height) = (Math.Max(1, lines.Max(line => line.Length)) * fontSize * 0.6, lines.Length * fontSize * 1.25);
+                        // measured with the font the compositor draws it in. Drawn at another size,
+                        // glyphs round to whole pixels and can take a few percent more: 5% to spare.
+                        using var bitmap = new Bitmap(1, 1);
+                        using var graphics = Graphics.FromImage(bitmap);
+                        using var font = new Font("Segoe UI", (float)fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+                        var size = graphics.MeasureString(layer.Text, font);
+                        (width, height) = (Math.Max(1, size.Width * 1.05), Math.Max(1, size.Height * 1.05));
                     }
                     else if (kind == "Color")
                     {
