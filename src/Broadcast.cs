@@ -186,7 +186,9 @@ public sealed class Broadcast
             "-probesize", "32", "-analyzeduration", "0", "-f", "f32le", "-ar", "48000", "-ac", "2", "-i", $"tcp://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}",
             "-map", "0:v", "-map", "1:a", .. Encoders.VideoArgs(profile),
             // Codec headers at every keyframe let an output that starts mid-stream decode at once.
-            "-bsf:v", "dump_extra", "-c:a", "aac", "-b:a", "160k",
+            // Without B-frames no sound is written after the keyframe it goes with, so each clip
+            // buffer part starts at its keyframe.
+            "-bf", "0", "-bsf:v", "dump_extra", "-c:a", "aac", "-b:a", "160k",
             // Each packet leaves at once: a quiet, still scene fills the write buffer so slowly
             // that the outputs would look stalled.
             "-flush_packets", "1", "-f", "mpegts", "pipe:1"]))!;
@@ -408,7 +410,9 @@ public sealed class Broadcast
     {
         var process = Process.Start(Encoders.ProcessInfo(Encoders.Ffmpeg, [
             "-hide_banner", "-loglevel", "warning", "-nostats", "-progress", "pipe:1",
-            "-f", "mpegts", "-i", "pipe:0", "-map", "0", "-c", "copy", .. target]))!;
+            // The stream's codecs show in its first second; FFmpeg's default 5 s probe would hold
+            // every output back that long.
+            "-analyzeduration", "1000000", "-f", "mpegts", "-i", "pipe:0", "-map", "0", "-c", "copy", .. target]))!;
         var output = new Output(process, kind);
         var job = new ChildJob(process);
         var failed = failures;

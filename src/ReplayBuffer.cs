@@ -86,7 +86,8 @@ public sealed class ReplayBuffer:IDisposable{
       work=Path.Combine(directory,"save-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(work);
       var c=new StringBuilder("ffconcat version 1.0\n");
       // Segments are copied under the lock so pruning cannot delete them while FFmpeg reads.
-      foreach(var x in inWindow){File.Copy(Path.Combine(directory,x.Name),Path.Combine(work,x.Name));c.Append("file '").Append(x.Name).Append("'\n");}
+      // Each part is placed by its listed length, so the joins leave no gap.
+      foreach(var x in inWindow){File.Copy(Path.Combine(directory,x.Name),Path.Combine(work,x.Name));c.Append("file '").Append(x.Name).Append("'\nduration ").Append((x.End-x.Start).ToString(CultureInfo.InvariantCulture)).Append('\n');}
       File.WriteAllText(Path.Combine(work,"clip.ffconcat"),c.ToString(),new UTF8Encoding(false));
     }
     Directory.CreateDirectory(outputFolder);

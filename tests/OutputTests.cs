@@ -16,8 +16,13 @@ public class OutputTests
         var settings = new StudioSettings();
         var engine = new Broadcast { Scene = settings.Scenes[0].Snapshot() };
         var file = Path.Combine(folder, "take.mkv");
+        var clock = Stopwatch.StartNew();
+        var started = TimeSpan.MaxValue;
+        engine.OutputStarted += () => started = clock.Elapsed;
         using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(6)))
             await engine.RunAsync(settings, profile, null, false, file, stop.Token, synthetic: true);
+        // The self-test checks for output progress 4.5 s after the start.
+        Assert.True(started < TimeSpan.FromSeconds(4.5), $"Output started after {started}");
 
         using var probe = JsonDocument.Parse(await Run(Encoders.Ffprobe, "-v", "error", "-show_entries",
             "packet=stream_index,pts_time,duration_time,flags:stream=codec_name:format=duration", "-of", "json", file));
@@ -51,6 +56,31 @@ public class OutputTests
     {
         var folder = Checks.Folder();
         await FeatureTests.Clips(folder, await Checks.Software(), Checks.Assert);
+    }
+
+    [Fact]
+    public async Task SavedClipRunsOnWithoutGapsAtPartJoins()
+    {
+        var folder = Checks.Folder();
+        var settings = new StudioSettings();
+        var engine = new Broadcast { Scene = settings.Scenes[0].Snapshot() };
+        using var replay = new ReplayBuffer(30);
+        engine.SetReplay(replay);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var run = engine.RunAsync(settings, await Checks.Software(), null, false, null, stop.Token, synthetic: true);
+        while (replay.AvailableSeconds < 10 && !run.IsCompleted) await Task.Delay(250);
+        var clip = await replay.SaveAsync(folder);
+        stop.Cancel();
+        await run;
+
+        using var probe = JsonDocument.Parse(await Run(Encoders.Ffprobe, "-v", "error", "-show_entries", "packet=stream_index,pts_time", "-of", "json", clip));
+        var packets = probe.RootElement.GetProperty("packets").EnumerateArray().ToArray();
+        double[] Times(int stream) => [.. packets.Where(p => p.GetProperty("stream_index").GetInt32() == stream).Select(p => Number(p, "pts_time")).Order()];
+        double Step(double[] times) => times.Zip(times.Skip(1), (a, b) => b - a).Max();
+        var video = Times(0);
+        Assert.InRange(Step(video), 0, 0.040);
+        Assert.InRange(Step(Times(1)), 0, 0.025);
+        Assert.InRange(video[^1] - video[0] - (video.Length - 1) / 30.0, -0.1, 0.1);
     }
 
     [Fact]
