@@ -41,7 +41,7 @@ public sealed class Compositor : IDisposable
                 case "Text":
                     var size = layer.FontSize * scaleY;
                     if (!fonts.TryGetValue(size, out var font))
-                        fonts[size] = font = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel);
+                        fonts[size] = font = TextFont(size);
                     using (var brush = new SolidBrush(Color.FromArgb(Alpha(layer.Opacity), ColorTranslator.FromHtml(layer.Color))))
                         graphics.DrawString(layer.Text, font, brush, box);
                     break;
@@ -71,6 +71,9 @@ public sealed class Compositor : IDisposable
         }
         return frame;
     }
+
+    /// <summary>The font a Text layer is drawn in, at a size in pixels.</summary>
+    public static Font TextFont(float size) => new("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel);
 
     public static byte[] Pixels(Bitmap frame)
     {

@@ -117,7 +117,7 @@ public static class ObsImport
                         // glyphs round to whole pixels and can take a few percent more: 5% to spare.
                         using var bitmap = new Bitmap(1, 1);
                         using var graphics = Graphics.FromImage(bitmap);
-                        using var font = new Font("Segoe UI", (float)fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+                        using var font = Compositor.TextFont((float)fontSize);
                         var size = graphics.MeasureString(layer.Text, font);
                         (width, height) = (Math.Max(1, size.Width * 1.05), Math.Max(1, size.Height * 1.05));
                     }
