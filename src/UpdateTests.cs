@@ -32,7 +32,7 @@ public static class UpdateTests
     private static int Start(string exe, params string[] arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false })!;
-        // Longer than Apply's own wait for the editor, so Apply's timeout is what reports a stuck wait.
+        // A copy that never exits ends the run with a message instead of hanging it.
         if (!process.WaitForExit(TimeSpan.FromMinutes(3))) { process.Kill(); throw new TimeoutException(exe + " did not finish."); }
         return process.ExitCode;
     }
