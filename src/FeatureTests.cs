@@ -259,8 +259,8 @@ public static class FeatureTests
         check(Encoders.ChooseProfile(dedicated, "Auto", "h264_nvenc", "720p", 99999).Bitrate == 8000,
             "Bitrate is capped");
 
-        var here = new StudioSettings { DesktopAudio = false, Microphone = false };
-        using (var quiet = new AudioMixer(here, synthetic: true))
+        var audioOff = new StudioSettings { DesktopAudio = false, Microphone = false };
+        using (var quiet = new AudioMixer(audioOff, synthetic: true))
         {
             // 960 samples per read is enough for each peak check.
             quiet.Read(960);
@@ -315,8 +315,8 @@ public static class FeatureTests
 
         using (var buffer = new ReplayBuffer(30))
         {
-            var (firstList, firstHow) = buffer.NextGeneration("720p");
-            check(firstHow.Contains("part-001-"), "Clip buffer generations are numbered");
+            var (firstList, firstPattern) = buffer.NextGeneration("720p");
+            check(firstPattern.Contains("part-001-"), "Clip buffer generations are numbered");
             // Segment times are relative to each generation: 10 to 12 and 12 to 14 here, then 0 to
             // 2 below, add up to 6 seconds.
             File.WriteAllLines(firstList, new[] { "part-001-000000.mkv,10,12", "part-001-000001.mkv,12,14" });

@@ -29,9 +29,9 @@ public sealed class ObsImportWindow : Window
         Grid.SetRow(controls, 1);
         grid.Children.Add(controls);
         controls.Children.Add(new TextBlock { Text = "Older export canvas:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
-        var width = new TextBox { Text = "1920", Width = 70 };
+        var widthBox = new TextBox { Text = "1920", Width = 70 };
         var heightBox = new TextBox { Text = "1080", Width = 70, Margin = new Thickness(8, 0, 8, 0) };
-        controls.Children.Add(width);
+        controls.Children.Add(widthBox);
         controls.Children.Add(heightBox);
         var read = new Button { Content = "Read collection" };
         controls.Children.Add(read);
@@ -76,7 +76,7 @@ public sealed class ObsImportWindow : Window
             {
                 // Both boxes must hold integers; an empty or non-numeric value throws here and its
                 // message is shown in the warnings box.
-                if (!int.TryParse(width.Text, out var baseWidth) || !int.TryParse(heightBox.Text, out var baseHeight))
+                if (!int.TryParse(widthBox.Text, out var baseWidth) || !int.TryParse(heightBox.Text, out var baseHeight))
                     throw new InvalidDataException("Enter the OBS base canvas width and height.");
                 loaded = ObsImport.Read(path, baseWidth, baseHeight);
                 foreach (var scene in loaded.Scenes)

@@ -156,8 +156,8 @@ internal static class ReliabilityTests
         // Points the profile store at the soak folder so the run does not touch the user's own
         // settings.
         Store.Root = Path.Combine(folder, "profile");
-        var repeat = Array.IndexOf(args, "--seconds");
-        var seconds = repeat >= 0 ? int.Parse(args[repeat + 1]) : 300;
+        var secondsAt = Array.IndexOf(args, "--seconds");
+        var seconds = secondsAt >= 0 ? int.Parse(args[secondsAt + 1]) : 300;
         var label = new TextBlock { Text = "Capture soak", FontSize = 40, Margin = new Thickness(40) };
         var fixture = new Window { Title = "LumaCast soak fixture", Content = label, Width = 960, Height = 540, Left = 40, Top = 40, Background = Brushes.MediumSeaGreen };
         // Topmost red window placed partly over the fixture, so capture is tested while the target

@@ -100,7 +100,7 @@ public sealed class ReplayBuffer:IDisposable{
       "-map","0:v:0","-map","0:a:0","-c","copy","-movflags","+faststart","-avoid_negative_ts","make_zero","-n","-f","mp4",temp));
     using var childJob=new ChildJob(video);
     // Both pipes are drained at once so a full buffer cannot stall the child process.
-    var errors=video.StandardError.ReadToEndAsync();var output2=video.StandardOutput.ReadToEndAsync();
+    var errors=video.StandardError.ReadToEndAsync();var stdout=video.StandardOutput.ReadToEndAsync();
     using var exportTimeout=CancellationTokenSource.CreateLinkedTokenSource(token);exportTimeout.CancelAfter(TimeSpan.FromSeconds(30));
     try{await video.WaitForExitAsync(exportTimeout.Token);}catch(Exception timeoutOrCancel){
       // Timeout and app shutdown have different lifetime scopes: always kill the child here.
@@ -109,7 +109,7 @@ public sealed class ReplayBuffer:IDisposable{
       await video.WaitForExitAsync();
       ExceptionDispatchInfo.Capture(timeoutOrCancel).Throw();
     }
-    await output2;
+    await stdout;
     if(video.ExitCode!=0){string e=await errors;throw new IOException("Clip export failed: "+e);}
     await errors;
     // The clip gets its final name only after a clean exit, so a partial file never looks

@@ -91,8 +91,8 @@ public static class SelfTest
             frame.Save(Path.Combine(runDirectory, "starting-soon.png"));
             // 1280 x 720 pixels at 4 bytes each (BGRA) is 3,686,400 bytes.
             Check(Compositor.Pixels(frame).Length == 1280 * 720 * 4, "BGRA frame layout");
-            using (var be = compositor.Render(settings.Scenes[2], 1280, 720))
-                be.Save(Path.Combine(runDirectory, "be-right-back.png"));
+            using (var beRightBack = compositor.Render(settings.Scenes[2], 1280, 720))
+                beRightBack.Save(Path.Combine(runDirectory, "be-right-back.png"));
             scene.Capture = "Window:This window intentionally does not exist";
             // The render must still return a frame when the capture target is missing and report
             // it only through Warning.

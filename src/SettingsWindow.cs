@@ -78,9 +78,9 @@ public sealed class SettingsWindow : Window
         var sounds = new CheckBox { Content = "Play a short sound for clips and problems", IsChecked = settings.EventSounds }; stack.Children.Add(sounds);
         Hint("The sound is part of your desktop audio, so viewers can hear it when Desktop audio is on.");
         Label("Recording folder"); var folder = new TextBox { Text = settings.OutputFolder }; stack.Children.Add(folder);
-        var desktopChoose = new Button { Content = "Choose folder", Margin = new(0, 7, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-        desktopChoose.Click += (_, _) => { var dialog = new OpenFolderDialog { Title = "Recording folder" }; if (dialog.ShowDialog(this) == true) folder.Text = dialog.FolderName; };
-        stack.Children.Add(desktopChoose);
+        var chooseFolder = new Button { Content = "Choose folder", Margin = new(0, 7, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        chooseFolder.Click += (_, _) => { var dialog = new OpenFolderDialog { Title = "Recording folder" }; if (dialog.ShowDialog(this) == true) folder.Text = dialog.FolderName; };
+        stack.Children.Add(chooseFolder);
 
         Head("Shortcuts");
         Hint("Click a box and press the keys. Backspace clears it. They work while your game has focus. Avoid plain Ctrl+Alt: on many keyboards that is AltGr.");

@@ -61,11 +61,11 @@ public static class Store
     public static void Save(StudioSettings settings)
     {
         Directory.CreateDirectory(Root);
-        var old = Path.Combine(Root, "studio.json");
-        File.WriteAllText(old + ".tmp", JsonSerializer.Serialize(settings, Json));
+        var path = Path.Combine(Root, "studio.json");
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(settings, Json));
         // Writing to a temp file and moving it over means a crash mid-write leaves the previous
         // studio.json whole.
-        File.Move(old + ".tmp", old, true);
+        File.Move(path + ".tmp", path, true);
     }
 
     /// <summary>
