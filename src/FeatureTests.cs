@@ -227,17 +227,17 @@ public static class FeatureTests
 
         var targets = new List<(nint Handle, int X, string Process, string Class, string Title)>
         {
-            ((nint)11, 500, "Muh", "Ragnarok", "MuhRO"),
-            ((nint)12, 900, "Muh", "Ragnarok", "MuhRO"),
-            ((nint)13, 300, "brave", "Chrome", "(58) Stream - Brave")
+            (11, 500, "Muh", "Ragnarok", "MuhRO"),
+            (12, 900, "Muh", "Ragnarok", "MuhRO"),
+            (13, 300, "brave", "Chrome", "(58) Stream - Brave")
         };
         // Only the title changes here, and the process and class still pick the window.
-        check(Desktop.Match("App:brave|Chrome|(12) Stream - Brave", targets) == (nint)13,
+        check(Desktop.Match("App:brave|Chrome|(12) Stream - Brave", targets) == 13,
             "A changed window title keeps its capture");
-        check(Desktop.Match("App:Muh|Ragnarok|MuhRO", targets) == (nint)11, "First of two same-titled windows");
+        check(Desktop.Match("App:Muh|Ragnarok|MuhRO", targets) == 11, "First of two same-titled windows");
         // A trailing #2 selects the second of two same-titled windows, and the expected handles
         // imply they are ordered by X, not by list order.
-        check(Desktop.Match("App:Muh|Ragnarok|MuhRO#2", targets) == (nint)12, "Second of two same-titled windows");
+        check(Desktop.Match("App:Muh|Ragnarok|MuhRO#2", targets) == 12, "Second of two same-titled windows");
         check(Desktop.Match("App:notepad|Notepad|x", targets) == nint.Zero, "A closed program matches nothing");
         check(Desktop.IsWindowTarget("Window:Old save") && Desktop.IsWindowTarget("App:a|b|c")
             && !Desktop.IsWindowTarget("Monitor:0"), "Old and new window saves are recognized");

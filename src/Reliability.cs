@@ -145,7 +145,7 @@ internal static class ReliabilityTests
         check(catchUps > 0 && drift < 100, "Six-hour timing simulation recovers from short pauses without growing latency");
         // Tick count for 100 days at 30 fps, with the target set 2 ms past it, checks that double
         // precision still schedules a frame.
-        check(FrameSchedule.Compose(fps * 86_400L * 100, (double)(fps * 86_400L * 100) * 1_000 / fps + 2, fps), "Frame scheduling remains stable after 100 days");
+        check(FrameSchedule.Compose(fps * 86_400L * 100, fps * 86_400L * 100 * 1_000 / fps + 2, fps), "Frame scheduling remains stable after 100 days");
     }
 
     internal static async Task Soak(string[] args)

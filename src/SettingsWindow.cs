@@ -16,10 +16,9 @@ public sealed class SettingsWindow : Window
     public SettingsWindow(StudioSettings settings, bool bandwidthTest)
     {
         Title = "LumaCast settings"; Width = 600;
-        var workHeight = SystemParameters.WorkArea.Height;
         // Caps the height to the work area so the Save row stays on screen on small displays; the
         // scroll viewer takes up the rest.
-        Height = Math.Min(760, workHeight); MinHeight = 400;
+        Height = Math.Min(760, SystemParameters.WorkArea.Height); MinHeight = 400;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // The affinity flag is applied once the window handle exists, which is only after
         // SourceInitialized, so the dialog is kept out of screen captures and the stream key never

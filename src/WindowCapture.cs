@@ -58,8 +58,7 @@ internal sealed class WindowCapture : IDisposable
             context = device.ImmediateContext;
             using (var dxgiDevice = device.QueryInterface<IDXGIDevice>())
             {
-                var result = CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out var pointer);
-                Marshal.ThrowExceptionForHR(result);
+                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out var pointer));
                 try { winrtDevice = MarshalInterface<IDirect3DDevice>.FromAbi(pointer); }
                 finally { Marshal.Release(pointer); }
             }
@@ -102,8 +101,7 @@ internal sealed class WindowCapture : IDisposable
             var content = frame.ContentSize;
             // A minimized or closing window can give an empty content size; nothing is read then.
             if (content.Width <= 0 || content.Height <= 0) return null;
-            IDirect3DDxgiInterfaceAccess access;
-            access = frame.Surface.As<IDirect3DDxgiInterfaceAccess>();
+            var access = frame.Surface.As<IDirect3DDxgiInterfaceAccess>();
             var id = typeof(ID3D11Texture2D).GUID;
             nint pointer;
             try { pointer = access.GetInterface(ref id); }
@@ -162,7 +160,7 @@ internal sealed class WindowCapture : IDisposable
         // DoNotWait makes Map fail at once with the "still drawing" code instead of blocking;
         // false then means try again on a later call.
         var result = context!.Map(staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.DoNotWait, out var mapped);
-        if (result.Code == unchecked((int)0x887A000A)) return false;
+        if (result == Vortice.DXGI.ResultCode.WasStillDrawing) return false;
         result.CheckError();
         copyPending = false;
         try
