@@ -506,7 +506,7 @@ public static class SelfTest
             "Keyframe spacing stays within two seconds");
     }
 
-    private static double Number(JsonElement packet, string name)
+    internal static double Number(JsonElement packet, string name)
         => packet.TryGetProperty(name, out var value)
             ? double.Parse(value.GetString()!, System.Globalization.CultureInfo.InvariantCulture) : 0;
 }

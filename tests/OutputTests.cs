@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using Xunit;
@@ -28,13 +27,13 @@ public class OutputTests
             "packet=stream_index,pts_time,duration_time,flags:stream=codec_name:format=duration", "-of", "json", file));
         var root = probe.RootElement;
         Assert.Equal(["h264", "aac"], root.GetProperty("streams").EnumerateArray().Select(s => s.GetProperty("codec_name").GetString()));
-        Assert.InRange(Number(root.GetProperty("format"), "duration"), 5, 7);
+        Assert.InRange(SelfTest.Number(root.GetProperty("format"), "duration"), 5, 7);
         var packets = root.GetProperty("packets").EnumerateArray().ToArray();
         double End(int stream) => packets.Where(p => p.GetProperty("stream_index").GetInt32() == stream)
-            .Max(p => Number(p, "pts_time") + Number(p, "duration_time"));
+            .Max(p => SelfTest.Number(p, "pts_time") + SelfTest.Number(p, "duration_time"));
         Assert.InRange(End(0) - End(1), -0.25, 0.25);
         var keyframes = packets.Where(p => p.GetProperty("stream_index").GetInt32() == 0 && p.GetProperty("flags").GetString()!.Contains('K'))
-            .Select(p => Number(p, "pts_time")).ToArray();
+            .Select(p => SelfTest.Number(p, "pts_time")).ToArray();
         Assert.True(keyframes.Length >= 3 && keyframes.Zip(keyframes.Skip(1), (a, b) => b - a).All(gap => gap <= 2.01));
 
         using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
@@ -75,7 +74,7 @@ public class OutputTests
 
         using var probe = JsonDocument.Parse(await Run(Encoders.Ffprobe, "-v", "error", "-show_entries", "packet=stream_index,pts_time", "-of", "json", clip));
         var packets = probe.RootElement.GetProperty("packets").EnumerateArray().ToArray();
-        double[] Times(int stream) => [.. packets.Where(p => p.GetProperty("stream_index").GetInt32() == stream).Select(p => Number(p, "pts_time")).Order()];
+        double[] Times(int stream) => [.. packets.Where(p => p.GetProperty("stream_index").GetInt32() == stream).Select(p => SelfTest.Number(p, "pts_time")).Order()];
         double Step(double[] times) => times.Zip(times.Skip(1), (a, b) => b - a).Max();
         var video = Times(0);
         Assert.InRange(Step(video), 0, 0.040);
@@ -107,9 +106,6 @@ public class OutputTests
         Assert.DoesNotContain("live_1_Ab", Broadcast.Redact("rtmps://live.twitch.tv/app/live_1_Ab: I/O error", "live_1_Ab"));
         Assert.Equal("no key", Broadcast.Redact("no key", ""));
     }
-
-    static double Number(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) ? double.Parse(value.GetString()!, CultureInfo.InvariantCulture) : 0;
 
     static async Task<string> Run(string file, params string[] arguments)
     {
